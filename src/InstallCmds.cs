@@ -574,9 +574,33 @@ namespace CompleteInstall
             return isSuccessful;
         }
 
+        /// <summary>
+        /// Unregisters the three files that InstallDebugDependencies registers, from path\bin. One
+        /// failure marks the result false, but the remaining files are still processed.
+        /// </summary>
         public static bool UninstallDebugDependencies(string path)
         {
-            return true;
+            bool isSuccessful = true;
+
+            try
+            {
+                foreach (string relPath in new string[] { "bin\\pdm.dll", "bin\\mdm.exe", "bin\\msdbg2.dll" })
+                {
+                    isSuccessful = InstallComFile(Path.Combine(path, relPath), false, false) ? isSuccessful : false;
+                }
+            }
+            catch (Exception e)
+            {
+                Exception ee = new Exception("Failed to uninstall debug dependencies: " + e.Message);
+                SetupTools.ExceptionControl eee = new SetupTools.ExceptionControl(ee, "UninstallDebugDependencies");
+                eee.WriteLog();
+
+                MessageBox.Show("Error in CompleteInstall.exe (UninstallDebugDependencies): \n" + ee.Message);
+
+                return false;
+            }
+
+            return isSuccessful;
         }
 
     }

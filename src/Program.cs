@@ -96,9 +96,7 @@ namespace CompleteInstall
                     }
                     else
                     {
-                        // Without '=', the name is not lowercased, so only an all-lowercase
-                        // "/uninst" matches its case.
-                        param = cmdParameters[0];
+                        param = cmdParameters[0].ToLower();
                     }
                 }
 
