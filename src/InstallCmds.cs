@@ -96,6 +96,7 @@ namespace CompleteInstall
                 fPath = Path.Combine(path, "Bin\\Studio Manager.exe");
                 myProcess = Process.Start(fPath, " /install");
                 myProcess.WaitForExit();
+                myProcess.Dispose();
             }
             catch
             {
@@ -135,6 +136,7 @@ namespace CompleteInstall
                     //x64
                     Proc = Process.Start(fPath, fileName);
                     Proc.WaitForExit();
+                    Proc.Dispose();
                 }
                 catch
                 {
@@ -142,6 +144,7 @@ namespace CompleteInstall
                     fPath = Path.Combine(path, "Redist\\KBDBlock\\kbdblockinstallx86\\KBDBLOCKINSTALL.EXE");
                     Proc = Process.Start(fPath, fileName);
                     Proc.WaitForExit();
+                    Proc.Dispose();
                 }
             }
             catch
@@ -182,6 +185,7 @@ namespace CompleteInstall
             {
                 myProcess = Process.Start(fPath, fileName);
                 myProcess.WaitForExit();
+                myProcess.Dispose();
             }
             catch
             {
@@ -208,6 +212,7 @@ namespace CompleteInstall
                 {
                     myProcess = Process.Start(fPath, fileName);
                     myProcess.WaitForExit();
+                    myProcess.Dispose();
                 }
                 catch
                 {
@@ -232,6 +237,7 @@ namespace CompleteInstall
             {
                 myProcess = Process.Start(fPath, pPath);
                 myProcess.WaitForExit();
+                myProcess.Dispose();
             }
             catch
             {
@@ -255,6 +261,7 @@ namespace CompleteInstall
                 fPath = Path.Combine(path, "Bin\\OPCServerReg.exe");
                 myProcess = Process.Start(fPath, " /s");
                 myProcess.WaitForExit();
+                myProcess.Dispose();
             }
             catch
             {
@@ -269,6 +276,7 @@ namespace CompleteInstall
                 fPath = Path.Combine(path, "Bin\\StudioOleServerReg.exe");
                 myProcess = Process.Start(fPath, " /s");
                 myProcess.WaitForExit();
+                myProcess.Dispose();
             }
             catch
             {
@@ -331,6 +339,7 @@ namespace CompleteInstall
             }
 
             object oValue = key.GetValue(valueName);
+            key.Close();
             if (oValue == null)
             {
                 return false;
@@ -454,6 +463,7 @@ namespace CompleteInstall
             Process pc = null;
             pc = Process.Start(res, cmd);
             pc.WaitForExit();
+            pc.Dispose();
 
             return true;
         }

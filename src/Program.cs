@@ -187,6 +187,8 @@ namespace CompleteInstall
                         System.Windows.Forms.MessageBox.Show("Error in CompleteInstall.exe: The directory " + val + " is invalid");
                         return;
                     }
+
+                    instPath = val;
                 }
 
                 

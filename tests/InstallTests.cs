@@ -97,6 +97,7 @@ namespace CompleteInstall.Tests
             Directory.SetCurrentDirectory(root);
 
             Assert.Equal(Registration(), Run("/installpath=" + dir));
+            Assert.Equal(Registration(), Run("/installpath= " + dir));
             Assert.Equal(new[] { Call("Redist/KBDBlock/kbdblockinstallx64/KBDBLOCKINSTALL.EXE", "/install /silent") }.Concat(Registration()),
                          Run("/installpath=" + dir + "\" -k"));
         }
