@@ -108,22 +108,22 @@ namespace CompleteInstall
         }
 
         /// <summary>
-        /// instAux true installs and false removes, using the same installer.
+        /// install true installs and false removes, using the same installer.
         /// </summary>
-        public static void InstallKBDBlock(bool instAux, string path)
+        public static void InstallKBDBlock(bool install, string path)
         {
             Process Proc = null;
-            string fileName = null;
+            string arguments = null;
 
             String fPath = Path.Combine(path, "Redist\\KBDBlock\\kbdblockinstallx64\\KBDBLOCKINSTALL.EXE");
 
-            if (instAux)
+            if (install)
             {
-                fileName = " /install /silent";
+                arguments = " /install /silent";
             }
             else
             {
-                fileName = " /uninstall /silent";
+                arguments = " /uninstall /silent";
             }
 
 
@@ -134,7 +134,7 @@ namespace CompleteInstall
                 try
                 {
                     //x64
-                    Proc = Process.Start(fPath, fileName);
+                    Proc = Process.Start(fPath, arguments);
                     Proc.WaitForExit();
                     Proc.Dispose();
                 }
@@ -142,7 +142,7 @@ namespace CompleteInstall
                 {
                     //x86
                     fPath = Path.Combine(path, "Redist\\KBDBlock\\kbdblockinstallx86\\KBDBLOCKINSTALL.EXE");
-                    Proc = Process.Start(fPath, fileName);
+                    Proc = Process.Start(fPath, arguments);
                     Proc.WaitForExit();
                     Proc.Dispose();
                 }
@@ -151,7 +151,7 @@ namespace CompleteInstall
             {
                 // Removal failures are ignored without a log or message. Only install failures are
                 // reported.
-                if (fileName.Contains("/uninstall"))
+                if (arguments.Contains("/uninstall"))
                 {
                     return;
                 }
@@ -172,18 +172,18 @@ namespace CompleteInstall
         public static void InstallPDF(string installerPath, string installPath)
         {
             Process myProcess = null;
-            string fileName = null;
+            string arguments = null;
             string fPath = Path.Combine(installerPath, "novapk.exe");
 
             //give the parameters for silent installation
-            fileName = " /ApplicationName=" + '"' + "Studio" + '"' + " /CompanyName=" + '"' + "BRADARIA" + '"' + " /VERYSILENT /RegisterWin32COM /SUPPRESSMSGBOXES /NOCANCEL /NORESTART /GROUP=StudioPDFTmp "
+            arguments = " /ApplicationName=" + '"' + "Studio" + '"' + " /CompanyName=" + '"' + "BRADARIA" + '"' + " /VERYSILENT /RegisterWin32COM /SUPPRESSMSGBOXES /NOCANCEL /NORESTART /GROUP=StudioPDFTmp "
                      + " /DIR=" + '"' + installPath + "\\Bin\\" + '"' + " /PrinterName=" + '"' + "Studio PDF2" + '"';
 
 
 
             try
             {
-                myProcess = Process.Start(fPath, fileName);
+                myProcess = Process.Start(fPath, arguments);
                 myProcess.WaitForExit();
                 myProcess.Dispose();
             }
@@ -200,17 +200,17 @@ namespace CompleteInstall
         public static void UninstPDF(string path)
         {
             Process myProcess = null;
-            string fileName = null;
+            string arguments = null;
             String fPath = Path.Combine(path, "Bin\\unins000.exe");
 
             // If the uninstaller is absent, nothing happens and nothing is reported.
             if (File.Exists(fPath))
             {
-                fileName = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
+                arguments = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
 
                 try
                 {
-                    myProcess = Process.Start(fPath, fileName);
+                    myProcess = Process.Start(fPath, arguments);
                     myProcess.WaitForExit();
                     myProcess.Dispose();
                 }
@@ -231,11 +231,11 @@ namespace CompleteInstall
             String fPath = Path.Combine(path, "Bin\\PROTEQ\\REGINI.exe");
             // The ini name is relative, so it is resolved against the working directory this
             // process passes on, not the REGINI folder.
-            string pPath = " PROTEQ.ini";
+            string arguments = " PROTEQ.ini";
 
             try
             {
-                myProcess = Process.Start(fPath, pPath);
+                myProcess = Process.Start(fPath, arguments);
                 myProcess.WaitForExit();
                 myProcess.Dispose();
             }
