@@ -402,7 +402,7 @@ namespace CompleteInstall
         /// registering process exits, whatever its result. Copy and start exceptions go to the
         /// caller.
         /// </summary>
-        private static bool InstallComFile(string filePath, bool registry, bool copyToSystem)
+        private static bool InstallComFile(string filePath, bool register, bool copyToSystem)
         {
             if (string.IsNullOrEmpty(filePath))
             {
@@ -441,8 +441,8 @@ namespace CompleteInstall
                 filePath = systemDirPath;
             }
 
-            string cmd = "";
-            string res = "";
+            string arguments = "";
+            string program = "";
 
             bool isExe = filePath.EndsWith(".exe");
 
@@ -450,18 +450,17 @@ namespace CompleteInstall
             // unregister.
             if (isExe)
             {
-                res = filePath;
-                cmd = registry ? " /regserver" : " /unregserver";
+                program = filePath;
+                arguments = register ? " /regserver" : " /unregserver";
             }
             else
             {
-                res = "regsvr32.exe";
-                cmd = "\"" + filePath + "\"";
-                cmd += registry ? " /s" : " /s /u";
+                program = "regsvr32.exe";
+                arguments = "\"" + filePath + "\"";
+                arguments += register ? " /s" : " /s /u";
             }
 
-            Process pc = null;
-            pc = Process.Start(res, cmd);
+            Process pc = Process.Start(program, arguments);
             pc.WaitForExit();
             pc.Dispose();
 
