@@ -492,21 +492,21 @@ namespace CompleteInstall
                 //CLSID {0C0A3666-30C9-11D0-8F20-00805F2CD064}:  mdm
                 //Interface {51973C2A-CB0C-11D0-B5C9-00A0244A0E7A}: msdbg2 ProxyStub
 
-                string relSourcePath = "bin\\pdm.dll";
-                string relTargetPath = "bin\\mdm.exe";
-                string relTargetPath1 = "bin\\msdbg2.dll";
+                string relPdmPath = "bin\\pdm.dll";
+                string relMdmPath = "bin\\mdm.exe";
+                string relMsdbg2Path = "bin\\msdbg2.dll";
 
                 //copy files
-                string filePath = Path.Combine(path, relSourcePath);
-                string fileTargetPath = Path.Combine(target, relSourcePath);
+                string filePath = Path.Combine(path, relPdmPath);
+                string fileTargetPath = Path.Combine(target, relPdmPath);
                 File.Copy(filePath, fileTargetPath, true);
 
-                filePath = Path.Combine(path, relTargetPath);
-                fileTargetPath = Path.Combine(target, relTargetPath);
+                filePath = Path.Combine(path, relMdmPath);
+                fileTargetPath = Path.Combine(target, relMdmPath);
                 File.Copy(filePath, fileTargetPath, true);
 
-                filePath = Path.Combine(path, relTargetPath1);
-                fileTargetPath = Path.Combine(target, relTargetPath1);
+                filePath = Path.Combine(path, relMsdbg2Path);
+                fileTargetPath = Path.Combine(target, relMsdbg2Path);
                 File.Copy(filePath, fileTargetPath, true);
 
                 // Maps each copied file to the key whose default value holds the currently
