@@ -51,11 +51,11 @@ namespace CompleteInstall
                 {
                     var componentList = element.Split('"');
 
-                    foreach (var o in componentList)
+                    foreach (var component in componentList)
                     {
-                        if (!o.Equals("") && !o.Equals(" "))
+                        if (!component.Equals("") && !component.Equals(" "))
                         {
-                            arguments.Add(o);
+                            arguments.Add(component);
                         }
                     }
                 }
@@ -68,27 +68,27 @@ namespace CompleteInstall
             foreach (string element in arguments)
             {
                 // Pieces left by the quote split can keep surrounding spaces.
-                var p = element.Trim(' ');
+                var argument = element.Trim(' ');
                 elementType = ParameterType.unknown;
                 // Reset for each element so a name or value from the previous element cannot carry
                 // over.
                 param = null;
                 val = null;
 
-                if (p.StartsWith("-"))
+                if (argument.StartsWith("-"))
                 {
                     elementType = ParameterType.option;
-                    param = p.ToLower();
+                    param = argument.ToLower();
                     // Any "-" option disables the default component set used for uninstall below.
                     specifyCommand = true;
                 }
 
-                if (elementType == ParameterType.unknown && p.StartsWith("/"))
+                if (elementType == ParameterType.unknown && argument.StartsWith("/"))
                 {
                     elementType = ParameterType.parameter;
                     // Only the first '=' splits, so the value may contain '='.
                     // "/ParametersPDF=C:\a=b" gives "/parameterspdf" and "C:\a=b".
-                    cmdParameters = p.Split(new Char[] { '=' }, 2);
+                    cmdParameters = argument.Split(new Char[] { '=' }, 2);
                     if (cmdParameters.GetLength(0) > 1)
                     {
                         param = cmdParameters[0].ToLower();
